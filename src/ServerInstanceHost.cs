@@ -7,6 +7,7 @@ using System.Threading;
 using Cydemex.TalroZa.HostingContract;
 using Cydemex.TalroZa.Server.Diagnostics;
 using Cydemex.TalroZa.Server.Configuration;
+using TalroZaServicesSettings = Cydemex.TalroZa.Server.Configuration.TalroZaServicesSettings;
 using Cydemex.TalroZa.Server.GallaLin;
 using System.IO;
 

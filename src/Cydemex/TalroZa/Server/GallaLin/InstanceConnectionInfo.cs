@@ -1,6 +1,7 @@
 using System;
 using Cydemex.TalroZa.HostingContract;
 using Cydemex.TalroZa.Server.Configuration;
+using TalroZaServicesSettings = Cydemex.TalroZa.Server.Configuration.TalroZaServicesSettings;
 
 namespace Cydemex.TalroZa.Server.GallaLin
 {

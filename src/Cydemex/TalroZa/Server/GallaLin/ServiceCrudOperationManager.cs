@@ -6,6 +6,7 @@ namespace Cydemex.TalroZa.Server.GallaLin
     using Cydemex.TalroZa.Server.Configuration.CydemexServerSettings;
     using Cydemex.TalroZa.Server.Configuration.CydemexServerSettings.Connections;
     using System;
+    using CydemexServerSettings = Cydemex.TalroZa.Server.Configuration.CydemexServerSettings;
 
     /// <summary>
     /// Remote administration endpoint for configuration. Changes stay in memory, with dirty flags
