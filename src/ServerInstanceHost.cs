@@ -374,10 +374,11 @@ class ServerInstanceHost
                             ServiceManager.CydemexServerTrackingHandler.Report(debugString);
                         }
                     }
+                    // The handlers are released while the domain is still loaded.
                     // Unloading discards every assembly loaded for this instance; the domain
                     // reference is cleared afterwards so a later start creates a new one.
-                    AppDomain.Unload(localDomain);
                     AppDomainExceptionLogger.ReleaseErrorHandlers(this.localDomain);
+                    AppDomain.Unload(localDomain);
                     this.localDomain = null;
                     this.activatedType = null;
                     if (this.assemblyResolver != null)

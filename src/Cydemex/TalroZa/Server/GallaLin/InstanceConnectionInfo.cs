@@ -93,13 +93,12 @@ namespace Cydemex.TalroZa.Server.GallaLin
         }
 
         /// <summary>
-        /// Compares ports as text, so 10000 sorts before 9000; usable as a Comparison delegate for
-        /// sorting lists.
+        /// Compares port numbers; usable as a Comparison delegate for sorting lists.
         /// </summary>
         public static int CompareInstance(InstanceConnectionInfo x, InstanceConnectionInfo y)
         {
 
-            return string.Compare(x.Port.ToString(), y.Port.ToString(), true);
+            return x.Port.CompareTo(y.Port);
         }
     }
 }

@@ -266,10 +266,6 @@ namespace Cydemex.TalroZa.Server.GallaLin
                     {
                         throw new ManagementException("Kunde inte ladda om CydemexServer-instansen", ex);
                     }
-                    if (_cydemexServerInstances.ContainsKey(instanceGuid))
-                    {
-                        _cydemexServerInstances[instanceGuid].Start();
-                    }
                 }
             }
         }
@@ -318,6 +314,7 @@ namespace Cydemex.TalroZa.Server.GallaLin
                                                                         false);
                     
 					cydemexServerInstance.UpdateSettings(versionSettings);
+					cydemexServerInstance.Start();
 
 
 					lock (_startedSchedulerConnections)
