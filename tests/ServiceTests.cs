@@ -206,12 +206,12 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     }
 
     [Fact]
-    public void VersionChangesThatBreakTheRulesAreRefused()
+    public void SettingsChangesThatBreakTheRulesAreRefused()
     {
         var version = this.crud.CreateVersion();
         version.Name = "Alfa";
         Assert.Throws<ManagementException>(() => this.crud.AddVersion(version));
-        Assert.ThrowsAny<Exception>(() => this.crud.UpdateVersion(this.crud.ReadVersion(ServiceFixture.Alfa)));
+        Assert.Throws<Exception>(() => this.crud.UpdateVersion(this.crud.ReadVersion(ServiceFixture.Alfa)));
         Assert.Throws<ManagementException>(() => this.crud.DeleteVersion(ServiceFixture.Alfa));
         Assert.Throws<ManagementException>(() => this.crud.DeleteVersion(Guid.NewGuid()));
         Assert.Throws<ManagementException>(() => this.crud.AddConnection(this.crud.CreateConnection(Guid.Empty), Guid.NewGuid()));
