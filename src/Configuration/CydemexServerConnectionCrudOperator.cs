@@ -19,9 +19,14 @@ namespace Cydemex.TalroZa.Server.Configuration.CydemexServerSettings
             this.configurationManager = configurationManager;
         }
 
+        private CydemexServerConnectionManager Manager
+        {
+            get { return this.configurationManager.CydemexServerConnectionManager; }
+        }
+
         private List<CustomerSettings> Customers
         {
-            get { return this.configurationManager.CydemexServerConnectionManager.Customers; }
+            get { return this.Manager.Customers; }
         }
 
         private IEnumerable<List<ConnectionSettings>> ConnectionLists
@@ -31,7 +36,7 @@ namespace Cydemex.TalroZa.Server.Configuration.CydemexServerSettings
 
         private IEnumerable<List<UserSettings>> UserLists
         {
-            get { return this.ConnectionLists.SelectMany(l => l).Select(c => c.Users); }
+            get { return this.Manager.EnumerateConnectionInfos().Select(c => c.Users); }
         }
 
         public CustomerSettings CreateCustomer()
@@ -61,12 +66,12 @@ namespace Cydemex.TalroZa.Server.Configuration.CydemexServerSettings
 
         public ManagementSettings ReadManagement()
         {
-            return this.configurationManager.CydemexServerConnectionManager.Management;
+            return this.Manager.Management;
         }
 
         public void UpdateManagement(ManagementSettings settings)
         {
-            this.configurationManager.CydemexServerConnectionManager.Management = settings;
+            this.Manager.Management = settings;
         }
 
         public ConnectionSettings CreateConnection(Guid customerGuid)
@@ -81,7 +86,7 @@ namespace Cydemex.TalroZa.Server.Configuration.CydemexServerSettings
 
         public ConnectionSettings ReadConnection(Guid guid)
         {
-            return this.ConnectionLists.SelectMany(l => l).FirstOrDefault(c => c.Guid == guid);
+            return this.Manager.EnumerateConnectionInfos().FirstOrDefault(c => c.Guid == guid);
         }
 
         public void UpdateConnection(ConnectionSettings settings)
@@ -101,7 +106,7 @@ namespace Cydemex.TalroZa.Server.Configuration.CydemexServerSettings
 
         public void AddUser(UserSettings settings, Guid connectionGuid)
         {
-            Find(this.ConnectionLists.SelectMany(l => l), c => c.Guid, connectionGuid).Users.Add(settings);
+            Find(this.Manager.EnumerateConnectionInfos(), c => c.Guid, connectionGuid).Users.Add(settings);
         }
 
         public UserSettings ReadUser(Guid guid)
