@@ -153,7 +153,7 @@ class ServerInstanceHost
                     {
                         string debugString = "Assemblyt '" + assemblyName.NameOfAssembly + "' kunde inte laddas. " + ae.Message;
                         CydemexEventLog.EventLogWriteError(debugString);
-                        ServiceManager.CydemexServerTrackingHandler.Report(debugString);
+                        ServiceManager.CydemexServerTrackingHandler?.Report(debugString);
                     }
                 }
                 // This scans every assembly in the domain, including dependencies pulled in while
@@ -212,7 +212,7 @@ class ServerInstanceHost
                                 if (supportsCydemexServerTracking != null)
                                 {
                                     CydemexEventLog.EventLogWriteInformation(debugString);
-                                    ServiceManager.CydemexServerTrackingHandler.Report(debugString);
+                                    ServiceManager.CydemexServerTrackingHandler?.Report(debugString);
                                 }
                                 else
                                 {
@@ -223,21 +223,21 @@ class ServerInstanceHost
                             {
                                 string debugString = "CydemexServer-instansen '" + this.name + "' kunde inte startas. " + ae.Message;
                                 CydemexEventLog.EventLogWriteError(debugString);
-                                ServiceManager.CydemexServerTrackingHandler.Report(debugString);
+                                ServiceManager.CydemexServerTrackingHandler?.Report(debugString);
                             }
                         }
                         else
                         {
                             string debugString = "Objektet '" + item.ActivatedType.FullName + "' saknar impementation av interfacet 'IInstanceActivation'.";
                             CydemexEventLog.EventLogWriteError(debugString);
-                            ServiceManager.CydemexServerTrackingHandler.Report(debugString);
+                            ServiceManager.CydemexServerTrackingHandler?.Report(debugString);
                         }
                     }
                     catch (Exception ae)
                     {
                         string debugString = "Det gick inte att aktivera objektet '" + item.ActivatedType.FullName + "'. " + ae.Message;
                         CydemexEventLog.EventLogWriteError(debugString);
-                        ServiceManager.CydemexServerTrackingHandler.Report(debugString);
+                        ServiceManager.CydemexServerTrackingHandler?.Report(debugString);
                     }
                 }
             }
@@ -245,7 +245,7 @@ class ServerInstanceHost
             {
                 string debugString = "Det gick inte att starta CydemexServer-instansen '" + this.name + "'. " + ae.Message;
                 CydemexEventLog.EventLogWriteError(debugString);
-                ServiceManager.CydemexServerTrackingHandler.Report(debugString);
+                ServiceManager.CydemexServerTrackingHandler?.Report(debugString);
             }
         }
 
@@ -299,7 +299,7 @@ class ServerInstanceHost
         }
         string debugString = "Hittade ej filen " + FileToFind + " i någon av katalogerna " + directoryStrings + " med versionsinnehållet " + value.Name;
         CydemexEventLog.EventLogWriteInformation(debugString);
-        ServiceManager.CydemexServerTrackingHandler.Report(debugString);
+        ServiceManager.CydemexServerTrackingHandler?.Report(debugString);
         return null;
     }
 
@@ -346,14 +346,14 @@ class ServerInstanceHost
                                     {
                                         string debugString = "CydemexServer-instansen '" + this.name + ":" + this.dedicatedServerPort.ToString() + "' har stoppats.";
                                         CydemexEventLog.EventLogWriteInformation(debugString);
-                                        ServiceManager.CydemexServerTrackingHandler.Report(debugString);
+                                        ServiceManager.CydemexServerTrackingHandler?.Report(debugString);
                                     }
                                 }
                                 catch (Exception ae)
                                 {
                                     string debugString = "CydemexServer-instansen '" + this.name + "' kunde inte stoppas. " + ae.Message;
                                     CydemexEventLog.EventLogWriteError(debugString);
-                                    ServiceManager.CydemexServerTrackingHandler.Report(debugString);
+                                    ServiceManager.CydemexServerTrackingHandler?.Report(debugString);
                                 }
                             }
                             try
@@ -371,7 +371,7 @@ class ServerInstanceHost
                         {
                             string debugString = "Det gick inte att aktivera objektet '" + item.ActivatedType.FullName + "'. " + ae.Message;
                             CydemexEventLog.EventLogWriteError(debugString);
-                            ServiceManager.CydemexServerTrackingHandler.Report(debugString);
+                            ServiceManager.CydemexServerTrackingHandler?.Report(debugString);
                         }
                     }
                     // The handlers are released while the domain is still loaded.

@@ -125,7 +125,10 @@ namespace Cydemex.TalroZa.Server.GallaLin
         {
             var configurationManager = CydemexServerSettings.ConfigurationManager.GetConfigurationManager();
             configurationManager.CydemexServerConnectionCrudOperator.AddCustomer(settings);
-            _cydemexServerSettingsHasChanged = true;
+            lock (this)
+            {
+                _cydemexServerSettingsHasChanged = true;
+            }
         }
 
         CustomerSettings IServiceCrudOperations.ReadCustomer(Guid guid)
@@ -138,14 +141,20 @@ namespace Cydemex.TalroZa.Server.GallaLin
         {
             var configurationManager = CydemexServerSettings.ConfigurationManager.GetConfigurationManager();
             configurationManager.CydemexServerConnectionCrudOperator.UpdateCustomer(settings);
-            _cydemexServerSettingsHasChanged = true;
+            lock (this)
+            {
+                _cydemexServerSettingsHasChanged = true;
+            }
         }
 
         void IServiceCrudOperations.DeleteCustomer(Guid guid)
         {
             var configurationManager = CydemexServerSettings.ConfigurationManager.GetConfigurationManager();
             configurationManager.CydemexServerConnectionCrudOperator.DeleteCustomer(guid);
-            _cydemexServerSettingsHasChanged = true;
+            lock (this)
+            {
+                _cydemexServerSettingsHasChanged = true;
+            }
         }
 
         ManagementSettings IServiceCrudOperations.ReadManagement()
@@ -158,7 +167,10 @@ namespace Cydemex.TalroZa.Server.GallaLin
         {
             var configurationManager = CydemexServerSettings.ConfigurationManager.GetConfigurationManager();
             configurationManager.CydemexServerConnectionCrudOperator.UpdateManagement(settings);
-            _cydemexServerSettingsHasChanged = true; 
+            lock (this)
+            {
+                _cydemexServerSettingsHasChanged = true;
+            }
         }
 
         ConnectionSettings IServiceCrudOperations.CreateConnection(Guid customerGuid)
@@ -171,7 +183,10 @@ namespace Cydemex.TalroZa.Server.GallaLin
         {
             var configurationManager = CydemexServerSettings.ConfigurationManager.GetConfigurationManager();
             configurationManager.CydemexServerConnectionCrudOperator.AddConnection(settings, customerGuid);
-            _cydemexServerSettingsHasChanged = true;
+            lock (this)
+            {
+                _cydemexServerSettingsHasChanged = true;
+            }
         }
 
         ConnectionSettings IServiceCrudOperations.ReadConnection(Guid guid)
@@ -184,14 +199,20 @@ namespace Cydemex.TalroZa.Server.GallaLin
         {
             var configurationManager = CydemexServerSettings.ConfigurationManager.GetConfigurationManager();
             configurationManager.CydemexServerConnectionCrudOperator.UpdateConnection(settings);
-            _cydemexServerSettingsHasChanged = true;
+            lock (this)
+            {
+                _cydemexServerSettingsHasChanged = true;
+            }
         }
 
         void IServiceCrudOperations.DeleteConnection(Guid guid)
         {
             var configurationManager = CydemexServerSettings.ConfigurationManager.GetConfigurationManager();
             configurationManager.CydemexServerConnectionCrudOperator.DeleteConnection(guid);
-            _cydemexServerSettingsHasChanged = true;
+            lock (this)
+            {
+                _cydemexServerSettingsHasChanged = true;
+            }
         }
 
         UserSettings IServiceCrudOperations.CreateUser(Guid connectionGuid)
@@ -204,7 +225,10 @@ namespace Cydemex.TalroZa.Server.GallaLin
         {
             var configurationManager = CydemexServerSettings.ConfigurationManager.GetConfigurationManager();
             configurationManager.CydemexServerConnectionCrudOperator.AddUser(settings, connectionGuid);
-            _cydemexServerSettingsHasChanged = true;
+            lock (this)
+            {
+                _cydemexServerSettingsHasChanged = true;
+            }
         }
 
         UserSettings IServiceCrudOperations.ReadUser(Guid guid)
@@ -217,14 +241,20 @@ namespace Cydemex.TalroZa.Server.GallaLin
         {
             var configurationManager = CydemexServerSettings.ConfigurationManager.GetConfigurationManager();
             configurationManager.CydemexServerConnectionCrudOperator.UpdateUser(settings);
-            _cydemexServerSettingsHasChanged = true;
+            lock (this)
+            {
+                _cydemexServerSettingsHasChanged = true;
+            }
         }
 
         void IServiceCrudOperations.DeleteUser(Guid guid)
         {
             var configurationManager = CydemexServerSettings.ConfigurationManager.GetConfigurationManager();
             configurationManager.CydemexServerConnectionCrudOperator.DeleteUser(guid);
-            _cydemexServerSettingsHasChanged = true;
+            lock (this)
+            {
+                _cydemexServerSettingsHasChanged = true;
+            }
         }
 
         /// <summary>

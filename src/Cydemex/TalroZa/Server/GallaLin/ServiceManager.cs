@@ -36,6 +36,7 @@ namespace Cydemex.TalroZa.Server.GallaLin
         private IServiceCrudOperations _serviceCrudOperationManager;
 
         private InstanceDictionary<Guid, ServerInstanceHost> _cydemexServerInstances;
+        private Thread _schedulerThread;
         #endregion Fields
 
         private class InstanceDictionary<T0, T1> : Dictionary<T0, T1>
@@ -141,8 +142,8 @@ namespace Cydemex.TalroZa.Server.GallaLin
                     }
 
 
-                    var schedulerThread = new Thread(ScheduleConnections) { IsBackground = true };
-                    schedulerThread.Start();
+                    _schedulerThread = new Thread(ScheduleConnections) { IsBackground = true };
+                    _schedulerThread.Start();
 				}
 			}
 		}
@@ -176,66 +177,70 @@ namespace Cydemex.TalroZa.Server.GallaLin
 					}
 
                     _cydemexServerInstances = null;
+                    _schedulerThread = null;
                 }
             }
         }
 
 		public void LoadInstances()
 		{
-			CheckSchedulerDependency();
-			ConfigurationManager.GetConfigurationManager().ReloadSettings();
-
-			TalroZaServicesSettings serviceSettings = TalroZaServicesSettings;
-			List<CustomerSettings> customersSettings = ConfigurationManager.GetConfigurationManager().CydemexServerConnectionManager.GetCustomerSettingsList();
-
-			var removables = new List<Guid>();
-
-			// Check for instances to remove
-			foreach (Guid guid in _cydemexServerInstances.Keys)
+			lock (_monitor)
 			{
-				bool found = false;
+				CheckSchedulerDependency();
+				ConfigurationManager.GetConfigurationManager().ReloadSettings();
 
-				// Check customer settings for instance
-				foreach (CustomerSettings customer in customersSettings)
+				TalroZaServicesSettings serviceSettings = TalroZaServicesSettings;
+				List<CustomerSettings> customersSettings = ConfigurationManager.GetConfigurationManager().CydemexServerConnectionManager.GetCustomerSettingsList();
+
+				var removables = new List<Guid>();
+
+				// Check for instances to remove
+				foreach (Guid guid in _cydemexServerInstances.Keys)
 				{
-					// Check this customer's connections for instance
-					foreach (var connection in customer.Connections)
+					bool found = false;
+
+					// Check customer settings for instance
+					foreach (CustomerSettings customer in customersSettings)
 					{
-						if (guid == connection.Guid)
+						// Check this customer's connections for instance
+						foreach (var connection in customer.Connections)
 						{
-							found = true;
+							if (guid == connection.Guid)
+							{
+								found = true;
+							}
+						}
+					}
+
+					if (!found)
+					{
+						if (_cydemexServerInstances[guid].GetConnectionInfo().IsRunning == false)
+						{
+							removables.Add(guid);
 						}
 					}
 				}
 
-				if (!found)
+				// Remove unused instances
+				foreach (Guid guidToDelete in removables)
 				{
-					if (_cydemexServerInstances[guid].GetConnectionInfo().IsRunning == false)
-					{
-						removables.Add(guid);
-					}
+					_cydemexServerInstances.RemoveInstance2(guidToDelete);
 				}
-			}
 
-			// Remove unused instances
-			foreach (Guid guidToDelete in removables)
-			{
-				_cydemexServerInstances.RemoveInstance2(guidToDelete);
-			}
-
-			// Load any instances not running.
-			foreach (VersionSettings versionSettings in serviceSettings.VersionSettingsList)
-			{
-				if (!_cydemexServerInstances.ContainsKey(versionSettings.Guid))
+				// Load any instances not running.
+				foreach (VersionSettings versionSettings in serviceSettings.VersionSettingsList)
 				{
-					_cydemexServerInstances.AddInstance(
-							versionSettings.Guid,
-							ServerInstanceHost.GetOrCreate(
+					if (!_cydemexServerInstances.ContainsKey(versionSettings.Guid))
+					{
+						_cydemexServerInstances.AddInstance(
 								versionSettings.Guid,
-								versionSettings.Name,
-								versionSettings,
-								versionSettings.TcpPort,
-								true));
+								ServerInstanceHost.GetOrCreate(
+									versionSettings.Guid,
+									versionSettings.Name,
+									versionSettings,
+									versionSettings.TcpPort,
+									true));
+					}
 				}
 			}
 		}
@@ -424,9 +429,15 @@ namespace Cydemex.TalroZa.Server.GallaLin
         InstanceConnectionInfo[] IServiceManager.GetInstances()
         {
             var infoList = new List<InstanceConnectionInfo>();
-            foreach (var keyvalue in _cydemexServerInstances)
+            lock (_monitor)
             {
-                infoList.Add(keyvalue.Value.GetConnectionInfo());
+                if (_cydemexServerInstances != null)
+                {
+                    foreach (var keyvalue in _cydemexServerInstances)
+                    {
+                        infoList.Add(keyvalue.Value.GetConnectionInfo());
+                    }
+                }
             }
             infoList.Sort(InstanceConnectionInfo.CompareInstance);
 
@@ -489,8 +500,20 @@ namespace Cydemex.TalroZa.Server.GallaLin
 				{
 					bool wasConnectionsScheduled = false;
 					var cacheMessages = new StringBuilder();
+					ServerInstanceHost[] cydemexServerInstances;
 
-					foreach (ServerInstanceHost cydemexServerInstance in _cydemexServerInstances.Values)
+					// The pass works on a copy taken under the monitor; a thread that a shutdown or a
+					// later InitializeService has replaced ends here.
+					lock (_monitor)
+					{
+						if (_schedulerThread != Thread.CurrentThread)
+						{
+							return;
+						}
+						cydemexServerInstances = _cydemexServerInstances.Values.ToArray();
+					}
+
+					foreach (ServerInstanceHost cydemexServerInstance in cydemexServerInstances)
 					{
 						DateTime schedTimerInit = DateTime.Now;
 						try
@@ -555,9 +578,9 @@ namespace Cydemex.TalroZa.Server.GallaLin
                         ReportTracking(cacheMessagesToLog.ToString());
                     }
 				}
-				catch
+				catch (Exception ex)
 				{
-					// ignored
+					CydemexEventLog.EventLogWriteError(string.Format("Fel vid schemaläggning av anslutningar. Felmeddelande: {0}", ex.Message));
 				}
 
 				try
