@@ -46,14 +46,14 @@ namespace Cydemex.TalroZa.Server.GallaLin
                 if (PersistentInstanceManager.UseAdministrationDatabase)
                 {
                     Guid guid = new Guid(key.ToString());
-                    var cydemexServerInstance = (object) value as ServerInstanceHost;
+                    var cydemexServerInstance = value as ServerInstanceHost;
                     PersistentInstanceManager.Instance().TryAddInstance(guid, cydemexServerInstance.GetConnectionInfo());
                 }
 
                 base.Add(key, value);
             }
 
-            public bool RemoveInstance2(T0 key)
+            public bool RemoveInstance(T0 key)
             {
                 if (PersistentInstanceManager.UseAdministrationDatabase)
                 {
@@ -224,7 +224,7 @@ namespace Cydemex.TalroZa.Server.GallaLin
 				// Remove unused instances
 				foreach (Guid guidToDelete in removables)
 				{
-					_cydemexServerInstances.RemoveInstance2(guidToDelete);
+					_cydemexServerInstances.RemoveInstance(guidToDelete);
 				}
 
 				// Load any instances not running.
@@ -298,7 +298,7 @@ namespace Cydemex.TalroZa.Server.GallaLin
 				}
 			}
 
-            _cydemexServerInstances.RemoveInstance2(instanceGuid);
+            _cydemexServerInstances.RemoveInstance(instanceGuid);
 
             
 
@@ -603,8 +603,7 @@ namespace Cydemex.TalroZa.Server.GallaLin
 		private bool TestNotScheduled(Guid guid)
 		{
 			// Testar om en anslutning redan är schemalagd?
-			return !(from c in _startedSchedulerConnections
-					 select c).Contains(guid);
+			return !_startedSchedulerConnections.Contains(guid);
 		}
 
 	}
