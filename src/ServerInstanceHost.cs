@@ -48,7 +48,7 @@ class ServerInstanceHost
 
     private AppDomain localDomain = null;
 
-    private List<ActivationRecord> activatedType = null;
+    private List<ActivationRecord> activationRecords = null;
 
     private ResolveEventHandler assemblyResolver = null;
 
@@ -56,7 +56,7 @@ class ServerInstanceHost
     /// Assemblies loaded into the instance domain at start, in list order; a file absent from the
     /// base directory is skipped without a log entry.
     /// </summary>
-    private IEnumerable<AssemblyEntry> debugItems = new LinkedList<AssemblyEntry>();
+    private IEnumerable<AssemblyEntry> instanceAssemblies = new LinkedList<AssemblyEntry>();
     private bool autostart = false;
     private int dedicatedServerPort = TalroZaServicesSettings.VersionSettings.DefaultTcpPort;
 
@@ -121,9 +121,9 @@ class ServerInstanceHost
                 // The domain's base directory is the instance's configured directory, so its own
                 // probing finds the component files there.
                 this.localDomain = AppDomain.CreateDomain(this.name, null, domainSetup);
-                this.activatedType = new List<ActivationRecord>();
+                this.activationRecords = new List<ActivationRecord>();
                 AppDomainExceptionLogger.SetupErrorHandlers(this.localDomain);
-                foreach (AssemblyEntry assemblyName in this.debugItems)
+                foreach (AssemblyEntry assemblyName in this.instanceAssemblies)
                 {
                     try
                     {
@@ -173,12 +173,12 @@ class ServerInstanceHost
                             {
                                 // One assembly may carry several activation attributes; each
                                 // becomes its own record and is activated separately.
-                                this.activatedType.Add(new ActivationRecord(actual, item.ActivationType));
+                                this.activationRecords.Add(new ActivationRecord(actual, item.ActivationType));
                             }
                         }
                     }
                 }
-                foreach (ActivationRecord item in this.activatedType)
+                foreach (ActivationRecord item in this.activationRecords)
                 {
                     try
                     {
@@ -260,10 +260,10 @@ class ServerInstanceHost
     /// <summary>
     /// A single Read call is relied on to fill the whole buffer sized from the file length.
     /// </summary>
-    private byte[] GetFileContent(string suspect)
+    private byte[] GetFileContent(string fileName)
     {
         byte[] retval = null;
-        using (FileStream fs = new FileStream(suspect, FileMode.Open, FileAccess.Read))
+        using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
         {
             retval = new byte[fs.Length];
             fs.Read(retval, 0, retval.Length);
@@ -275,7 +275,7 @@ class ServerInstanceHost
     /// Registered on the service's own domain; searches every known instance directory in turn for
     /// a file named after the requested assembly with a .dll extension.
     /// </summary>
-    private System.Reflection.Assembly OnAssemblyResolve(object sender, ResolveEventArgs value)
+    private Assembly OnAssemblyResolve(object sender, ResolveEventArgs value)
     {
         AssemblyName targetName = new AssemblyName(value.Name);
         string FileToFind = targetName.Name + ".dll";
@@ -288,7 +288,7 @@ class ServerInstanceHost
             FileInfo FileToHandle = Array.Find<FileInfo>(files, delegate(FileInfo suspect) { return string.Equals(suspect.Name, FileToFind, StringComparison.InvariantCultureIgnoreCase); });
             if (FileToHandle != null)
             {
-                Assembly suspectAssembly = System.Reflection.Assembly.Load(GetFileContent(FileToHandle.FullName));
+                Assembly suspectAssembly = Assembly.Load(GetFileContent(FileToHandle.FullName));
                 // The file name alone is not enough: the loaded assembly's full name, including
                 // version and key, must match the request, otherwise the next directory is tried.
                 if (string.Equals(value.Name, suspectAssembly.FullName, StringComparison.InvariantCultureIgnoreCase))
@@ -317,7 +317,7 @@ class ServerInstanceHost
                 if (this.localDomain != null)
                 {
                     ISupportsCydemexServerTracking supportsCydemexServerTracking = null;
-                    foreach (ActivationRecord item in this.activatedType)
+                    foreach (ActivationRecord item in this.activationRecords)
                     {
                         try
                         {
@@ -380,7 +380,7 @@ class ServerInstanceHost
                     AppDomainExceptionLogger.ReleaseErrorHandlers(this.localDomain);
                     AppDomain.Unload(localDomain);
                     this.localDomain = null;
-                    this.activatedType = null;
+                    this.activationRecords = null;
                     if (this.assemblyResolver != null)
                     {
                         // The resolver is detached here and only set in the constructor, so after
@@ -402,11 +402,11 @@ class ServerInstanceHost
     /// </summary>
     public static ServerInstanceHost GetOrCreate(Guid guid, string name, TalroZaServicesSettings.VersionSettings settings, int dedicatedPort, bool autoStart)
     {
-        if (!domains.ContainsKey((name)))
+        if (!domains.ContainsKey(name))
         {
-            domains.Add((name), new ServerInstanceHost(guid, name, settings, dedicatedPort, autoStart));
+            domains.Add(name, new ServerInstanceHost(guid, name, settings, dedicatedPort, autoStart));
         }
-        return domains[(name)];
+        return domains[name];
     }
 
     private ServerInstanceHost(Guid guid, string name, TalroZaServicesSettings.VersionSettings settings, int dedicatedPort, bool autoStart)
@@ -418,10 +418,10 @@ class ServerInstanceHost
         this.autostart = autoStart;
         assemblyResolver = new ResolveEventHandler(this.OnAssemblyResolve);
         AppDomain.CurrentDomain.AssemblyResolve += assemblyResolver;
-        debugItems = RetrieveDebugItems();
+        instanceAssemblies = RetrieveInstanceAssemblies();
     }
 
-    private IEnumerable<AssemblyEntry> RetrieveDebugItems()
+    private IEnumerable<AssemblyEntry> RetrieveInstanceAssemblies()
     {
         AssemblyEntry[] retVal = new AssemblyEntry[]{
             new AssemblyEntry("Cydemex.TalroZa.Server.CydemexServer.dll", "Cydemex.TalroZa.Server.CydemexServer.pdb"),
@@ -467,18 +467,18 @@ class ServerInstanceHost
             InstanceConnectionInfo retval = new InstanceConnectionInfo(this.guid, this.name, this.settings, this.dedicatedServerPort, Environment.MachineName);
             if (this.localDomain != null)
             {
-                foreach (ActivationRecord item in this.activatedType)
+                foreach (ActivationRecord item in this.activationRecords)
                 {
                     try
                     {
                         object instance = this.localDomain.CreateInstanceAndUnwrap(item.ActivatedAssembly.Name, item.ActivatedType.FullName);
-                        IConfigureRemoting iir = instance as IConfigureRemoting;
-                        if (iir != null)
+                        IConfigureRemoting config = instance as IConfigureRemoting;
+                        if (config != null)
                         {
-                            InstanceRemotingConfigurationInfo irci = iir.GetInstanceRemotingConfigurationInfo();
-                            if (irci != null)
+                            InstanceRemotingConfigurationInfo remotingInfo = config.GetInstanceRemotingConfigurationInfo();
+                            if (remotingInfo != null)
                             {
-                                retval.RemotingConfigurationInfo = irci;
+                                retval.RemotingConfigurationInfo = remotingInfo;
                                 retval.IsRunning = true;
                                 break;
                             }
@@ -509,16 +509,16 @@ class ServerInstanceHost
     /// </summary>
     private SchedulerInfo PrivateStartSchedulers(Guid[] AlreadyScheduledConnectionGuids)
     {
-        foreach (ActivationRecord item in this.activatedType)
+        foreach (ActivationRecord item in this.activationRecords)
         {
             object value = this.localDomain.CreateInstanceAndUnwrap(item.ActivatedAssembly.Name, item.ActivatedType.FullName);
             if (value is IConfigureRemoting)
             {
-                IConfigureRemoting iconfigureremoting = (value as IConfigureRemoting);
-                if (iconfigureremoting.SupportsScheduling == true)
+                IConfigureRemoting config = (IConfigureRemoting)value;
+                if (config.SupportsScheduling)
                 {
                     //Tell instance to start its schedulers and reference the instances current schedulers to this classes SchedulerInfo instance
-                    this.schedulerInfo = iconfigureremoting.StartSchedulers(AlreadyScheduledConnectionGuids);
+                    this.schedulerInfo = config.StartSchedulers(AlreadyScheduledConnectionGuids);
                 }
             }
         }
